@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TaltaRel
+{
+    public partial class App : Application
+    {
+    }
+}
