@@ -168,9 +168,13 @@ namespace TaltaRel
 
             if (File.Exists(source))
             {
-                Logger.Debug(string.Format("Copy from {0} to {1}", source, fullFilePath));
-                File.Delete(fullFilePath);
-                File.Copy(source, fullFilePath);
+                // A file directly in the game folder is its own original and is kept as it is.
+                if (!string.Equals(Path.GetFullPath(source), Path.GetFullPath(fullFilePath), StringComparison.OrdinalIgnoreCase))
+                {
+                    Logger.Debug(string.Format("Copy from {0} to {1}", source, fullFilePath));
+                    File.Delete(fullFilePath);
+                    File.Copy(source, fullFilePath);
+                }
                 File.SetAttributes(fullFilePath, FileAttributes.Normal);
             }
             else
