@@ -59,8 +59,8 @@ namespace TaltaRel
             MainWindow.SetDownloadSpeedLabelVisibility();
 
             lastError = null;
-            webClient.DownloadFileAsync(new Uri(remoteUrl), localPath);
             manualReset.Reset();
+            webClient.DownloadFileAsync(new Uri(remoteUrl), localPath);
             manualReset.WaitOne();
 
             //
@@ -118,8 +118,9 @@ namespace TaltaRel
             process.StartInfo.Arguments = args;
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.CreateNoWindow = noWindow;
-            process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.RedirectStandardError = true;
+            // Only a program that is waited for has its output read, so only its output is redirected.
+            process.StartInfo.RedirectStandardOutput = waitForExit;
+            process.StartInfo.RedirectStandardError = waitForExit;
             // Start launcher in folder dnw (with dnw.exe)
             if (GameDir)
                 process.StartInfo.WorkingDirectory = "./dnw/";
@@ -127,8 +128,9 @@ namespace TaltaRel
 
             if (waitForExit)
             {
+                var stdOutTask = process.StandardOutput.ReadToEndAsync();
                 string stdErr = process.StandardError.ReadToEnd();
-                string stdOut = process.StandardOutput.ReadToEnd();
+                string stdOut = stdOutTask.Result;
                 process.WaitForExit();
                 if (process.ExitCode != 0)
                 {
