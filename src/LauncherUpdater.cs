@@ -46,7 +46,10 @@ namespace TaltaRel
             Directory.CreateDirectory(localPatcherArchiveDirectory);
             FileHelper.DownloadFile(LauncherSettings.Settings.RemoteLauncherArchive, localPatcherArchiveFile);
             Logger.Info("Launcher downloaded to " + localPatcherArchiveFile);
-            new ZipFile(localPatcherArchiveFile).ExtractAll(localPatcherArchiveDirectory);
+            using (var launcherZip = new ZipFile(localPatcherArchiveFile))
+            {
+                launcherZip.ExtractAll(localPatcherArchiveDirectory);
+            }
             return localPatcherArchiveDirectory;
         }
 

@@ -231,11 +231,12 @@ namespace TaltaRel
                 string proxyurl = null, proxyauth = null;
                 if (ProxyAuth)
                 {
-                    // Asks the system proxy which address it would use for the game site. With
-                    // ProxyAuth set, the default credentials are passed on as "user:password" when
-                    // either part is non-empty.
-                    string s = WebRequest.DefaultWebProxy.GetProxy(new Uri("http://www.game-community.example")).AbsoluteUri;
-                    if(s != "")
+                    // Asks the system proxy which address it would use for the game site; the site
+                    // itself comes back when no proxy is used. With ProxyAuth set, the default
+                    // credentials are passed on as "user:password" when either part is non-empty.
+                    Uri site = new Uri("http://www.game-community.example");
+                    string s = WebRequest.DefaultWebProxy.GetProxy(site).AbsoluteUri;
+                    if(s != site.AbsoluteUri)
                     {
                         proxyurl = s;
                         NetworkCredential credentials = CredentialCache.DefaultNetworkCredentials;

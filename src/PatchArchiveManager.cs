@@ -123,15 +123,18 @@ namespace TaltaRel
             string basePath = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // All entries are checked before anything is written, so one entry resolving outside
             // the folder aborts the whole extraction.
-            foreach (ZipEntry entry in localZip)
+            using (localZip)
             {
-                string entryPath = Path.GetFullPath(Path.Combine(targetDir, entry.FileName));
-                if (!entryPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
+                foreach (ZipEntry entry in localZip)
                 {
-                    throw new IOException("Zip entry outside of target folder: " + entry.FileName);
+                    string entryPath = Path.GetFullPath(Path.Combine(targetDir, entry.FileName));
+                    if (!entryPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new IOException("Zip entry outside of target folder: " + entry.FileName);
+                    }
                 }
+                localZip.ExtractAll(targetDir);
             }
-            localZip.ExtractAll(targetDir);
             return targetDir;
         }
     }
