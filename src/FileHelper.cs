@@ -91,7 +91,7 @@ namespace TaltaRel
                 bytesReceivedPerSecond = (double)e.BytesReceived / downloadDuration.TotalSeconds;
             }
 
-            MainWindow.SetUpdateInfoLabelContent(currentFile, e.BytesReceived, e.TotalBytesToReceive);
+            MainWindow.SetCurrentFileProgress(currentFile, e.BytesReceived, e.TotalBytesToReceive);
             MainWindow.SetDownloadSpeedLabelContent(0, bytesReceivedPerSecond);
         }
 

@@ -21,10 +21,10 @@ namespace TaltaRel
             }
 
             File.Delete(LAUNCHER_EXE_BAK);
-            var expectedChecksum = LauncherSettings.Settings.LauncherChecksum;
-            Directory.CreateDirectory(Path.GetDirectoryName(expectedChecksum));
-            FileHelper.DownloadFile(LauncherSettings.Settings.RemoteLauncherChecksum, expectedChecksum);
-            var expectedLauncherExeChecksum = File.ReadAllText(expectedChecksum);
+            var localChecksumFile = LauncherSettings.Settings.LauncherChecksum;
+            Directory.CreateDirectory(Path.GetDirectoryName(localChecksumFile));
+            FileHelper.DownloadFile(LauncherSettings.Settings.RemoteLauncherChecksum, localChecksumFile);
+            var expectedLauncherExeChecksum = File.ReadAllText(localChecksumFile);
             var actualChecksum = FileHelper.GetChecksum(LAUNCHER_EXE);
             if (expectedLauncherExeChecksum != actualChecksum)
             {

@@ -235,10 +235,10 @@ namespace TaltaRel
                     // itself comes back when no proxy is used. With ProxyAuth set, the default
                     // credentials are passed on as "user:password" when either part is non-empty.
                     Uri site = new Uri("http://www.game-community.example");
-                    string s = WebRequest.DefaultWebProxy.GetProxy(site).AbsoluteUri;
-                    if(s != site.AbsoluteUri)
+                    string proxyAddress = WebRequest.DefaultWebProxy.GetProxy(site).AbsoluteUri;
+                    if(proxyAddress != site.AbsoluteUri)
                     {
-                        proxyurl = s;
+                        proxyurl = proxyAddress;
                         NetworkCredential credentials = CredentialCache.DefaultNetworkCredentials;
                         if (credentials.UserName != "" || credentials.Password != "") proxyauth = credentials.UserName+":"+credentials.Password;
                     }
@@ -267,9 +267,9 @@ namespace TaltaRel
             // UpdateProgress receives ProgressPercentage as the zero-based file index and the
             // tuple's first item as the total count.
             Tuple<int, string> tuple = (Tuple<int, string>)e.UserState;
-            int index = tuple.Item1;
+            int numberOfFiles = tuple.Item1;
             string file = tuple.Item2;
-            UpdateProgress(file, e.ProgressPercentage, index);
+            UpdateProgress(file, e.ProgressPercentage, numberOfFiles);
         }
 
         private void ReportPatchErrorToUserAndTerminate(RunWorkerCompletedEventArgs e)
@@ -330,13 +330,13 @@ namespace TaltaRel
         {
             if (TmpDirs.Count > 0)
             {
-                foreach (string s in TmpDirs)
+                foreach (string tmpDir in TmpDirs)
                 {
                     try
                     {
                         // Only a missing folder is tolerated. Other IO errors propagate to the
                         // caller.
-                        Directory.Delete(s, true);
+                        Directory.Delete(tmpDir, true);
                     }
                     catch (DirectoryNotFoundException e)
                     {
@@ -448,30 +448,30 @@ namespace TaltaRel
         }
 
         /// <summary>
-        /// Despite the name, this does not touch a label. It stores the text that the download
-        /// phase appends in SetDownloadSpeedLabelContent.
+        /// Stores the file progress text that the download phase appends in
+        /// SetDownloadSpeedLabelContent.
         /// </summary>
-        public static void SetUpdateInfoLabelContent(string file, double bytesReceived, double totalBytesToReceive)
+        public static void SetCurrentFileProgress(string file, double bytesReceived, double totalBytesToReceive)
         {
-            int i = 0;
-            int i2 = 0;
+            int receivedOrder = 0;
+            int totalOrder = 0;
             while (bytesReceived > 1024)
             {
-                i++;
+                receivedOrder++;
                 bytesReceived = bytesReceived / 1024;
             }
             while (totalBytesToReceive > 1024)
             {
-                i2++;
+                totalOrder++;
                 totalBytesToReceive = totalBytesToReceive / 1024;
             }
-            string format = i >= 2 ? "{0:0.00}" : "{0:0}";
-            string format2 = i2 >= 2 ? "{0:0.00}" : "{0:0}";
+            string receivedFormat = receivedOrder >= 2 ? "{0:0.00}" : "{0:0}";
+            string totalFormat = totalOrder >= 2 ? "{0:0.00}" : "{0:0}";
             // There is no space before the unit. For example, 1572864 of 10485760 bytes gives
             // "1.50MB/10.00MB".
-            string rel = string.Format(format + "{1}", bytesReceived, fileSizeUnits[i]);
-            string abs = string.Format(format2 + "{1}", totalBytesToReceive, fileSizeUnits[i2]);
-            CurrentFile = string.Format("{0} - " + rel + "/" + abs, file);
+            string received = string.Format(receivedFormat + "{1}", bytesReceived, fileSizeUnits[receivedOrder]);
+            string total = string.Format(totalFormat + "{1}", totalBytesToReceive, fileSizeUnits[totalOrder]);
+            CurrentFile = string.Format("{0} - " + received + "/" + total, file);
         }
 
         public static void SetDownloadSpeedLabelVisibility()
