@@ -88,7 +88,7 @@ namespace TaltaRel
 
             if (downloadDuration.TotalSeconds > 0)
             {
-                bytesReceivedPerSecond = (double)e.BytesReceived / downloadDuration.TotalSeconds;
+                bytesReceivedPerSecond = e.BytesReceived / downloadDuration.TotalSeconds;
             }
 
             MainWindow.SetCurrentFileProgress(currentFile, e.BytesReceived, e.TotalBytesToReceive);

@@ -10,7 +10,7 @@ namespace TaltaRel
 {
     class LauncherUpdater : BackgroundWorker
     {
-        const string LAUNCHER_EXE = "TaltaRel.exe";
+        internal const string LAUNCHER_EXE = "TaltaRel.exe";
         const string LAUNCHER_EXE_BAK = "TaltaRel.exe.bak";
 
         internal void UpdateLauncher()

@@ -64,7 +64,7 @@ namespace TaltaRel
         {
             InitializeComponent();
             playButton.IsEnabled = false;
-            launcherVersionLabel.Content = " Version 1.4";
+            launcherVersionLabel.Content = " Version " + GameUpdater.LAUNCHER_VERSION;
             try
             {
                 // If the log folder cannot be created or the old log cannot be deleted, the
@@ -183,7 +183,7 @@ namespace TaltaRel
             if (e.Error != null)
             {
                 MessageBox.Show("Der TaltaRel wurde aktualisiert und muss neu gestartet werden.");
-                FileHelper.RunProgram("TaltaRel.exe", false);
+                FileHelper.RunProgram(LauncherUpdater.LAUNCHER_EXE, false);
                 Environment.Exit(0);
             }
 
@@ -196,17 +196,17 @@ namespace TaltaRel
             // The callbacks arrive on a non-UI thread, so every control update is marshalled
             // through the dispatcher.
             CalculateProgressCallback calculatecallback = (string filename, double percentage) => {
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     progessBarFilled.Width = progressBar.Width * (percentage / 100.0);
                     string label = string.Format("Berechne Änderungen für {0} ({1:0.00} %)", filename, percentage);
                     DownloadSpeedLabel.Content = label;
-                }));
+                });
             };
 
             DownloadProgressCallback downloadcallback = (string filename, double percentage, double bytespersecond) =>
             {
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     progessBarFilled.Width = progressBar.Width * (percentage / 100.0);
                     // 1048576 bytes is 1 MiB. For example, 2097152 B/s shows as "2.00 MiB/s" and
@@ -215,15 +215,15 @@ namespace TaltaRel
                                     ? string.Format("{0}: {1:0.00} MiB/s ({2:0.00} %)", filename, (bytespersecond) / 1024 / 1024, percentage)
                                     : string.Format("{0}: {1:0.00} KiB/s ({2:0.00} %)", filename, (bytespersecond) / 1024, percentage);
                     DownloadSpeedLabel.Content = label;
-                }));
+                });
             };
             manualReset.WaitOne();
             SetDownloadSpeedLabelVisibility();
-            Application.Current.Dispatcher.Invoke((Action)(
+            Application.Current.Dispatcher.Invoke(
                 () =>
                 {
                     UpdateInfoLabel.Content = "Clientupdate";
-                }));
+                });
             // Two paths: the native patch library, or the managed file list, history and delta
             // patching.
             if (LauncherSettings.Settings.NewPatchAlgorithm)
@@ -393,16 +393,15 @@ namespace TaltaRel
                 using (StreamReader reader = new StreamReader(LauncherSettings.Settings.FilesList))
                 {
                     string[] lineParts = reader.ReadLine().Split(';');
-                    string toParse = lineParts[1];
-                    int.TryParse(toParse, out currentPatchLevel);
+                    int.TryParse(lineParts[1], out currentPatchLevel);
                 }
             }
 
             // This can run on the worker thread, hence the dispatcher.
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 patchLevelLabel.Content = string.Format("IXNELIO Patch Version {0}", currentPatchLevel);
-            }));
+            });
         }
 
         public static void SetDownloadSpeedLabelContent(byte type, double bytesPerSecond)
@@ -442,9 +441,9 @@ namespace TaltaRel
             string Msg = DetailInfo;
             // Only the download phase shows the file progress and speed after the phase text.
             if (CurrentType == 3) Msg += CurrentFile + " " + CurrentSpeed;
-            Application.Current.Dispatcher.Invoke((Action)(()=> {
+            Application.Current.Dispatcher.Invoke(()=> {
                 DownloadSpeedLabel.Content = Msg;
-            }));
+            });
         }
 
         /// <summary>
@@ -476,9 +475,9 @@ namespace TaltaRel
 
         public static void SetDownloadSpeedLabelVisibility()
         {
-            Application.Current.Dispatcher.Invoke((Action)(() => {
+            Application.Current.Dispatcher.Invoke(() => {
                 DownloadSpeedLabel.Visibility = Visibility.Visible;
-            }));
+            });
         }
     }
 }

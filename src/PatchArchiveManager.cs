@@ -101,8 +101,7 @@ namespace TaltaRel
 
             if (archive.LocalFolder == null)
             {
-                string extractDir = ExtractZip(localArchivePath, patchNumber);
-                archive.LocalFolder = extractDir;
+                archive.LocalFolder = ExtractZip(localArchivePath, patchNumber);
             }
 
             Logger.Debug("Local folder for " + archive.LocalZipFile + ": " + archive.LocalFolder);
